@@ -210,7 +210,7 @@ namespace AutoVLBS19Security
 				string body = null;
 				if (string.Equals(path, "/auto/vlbs19.txt", StringComparison.OrdinalIgnoreCase)) body = vlbs19Text;
 				else if (string.Equals(path, "/auto/vlbs19log.txt", StringComparison.OrdinalIgnoreCase)) body = vlbs19LogText;
-				WriteHttpResponse(stream, body);
+				try { WriteHttpResponse(stream, body); } catch { }
 			}
 		}
 
