@@ -49,9 +49,9 @@ namespace AutoVLBS19Security
 			}
 			catch (Exception ex)
 			{
-				// Any failure in loading, verifying, setting fields or starting the listener lands
-				// here. The message box is guarded so that a failing dialog still reaches the
-				// exit.
+				// Any failure in loading, verifying, setting fields or starting the listener, save
+				// a port that cannot be bound, lands here. The message box is guarded so that a
+				// failing dialog still reaches the exit.
 				try { MessageBox.Show("File thuong hieu khong hop le hoac khong phai do chu bo cai ky." + Environment.NewLine + ex.Message, "AutoVLBS19", MessageBoxButtons.OK, MessageBoxIcon.Error); } catch { }
 				// The process ends with exit code 19.
 				Environment.Exit(19);
@@ -155,9 +155,10 @@ namespace AutoVLBS19Security
 				vlbs19Text = LoadEmbeddedText(contentAssembly, Vlbs19ResourceName);
 				vlbs19LogText = LoadEmbeddedText(contentAssembly, Vlbs19LogResourceName);
 				System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, LocalAutoPort);
-				listener.Start();
-				// The listener is stored only after Start succeeds. If the port is already bound,
-				// the field stays null and the exception propagates to Apply.
+				try { listener.Start(); }
+				catch (System.Net.Sockets.SocketException) { return; }
+				// The listener is stored only after Start succeeds. If the port cannot be bound, as
+				// when a second instance holds it, the field stays null and the form starts anyway.
 				localAutoListener = listener;
 				Thread thread = new Thread(LocalAutoServerLoop);
 				thread.IsBackground = true;

@@ -126,6 +126,11 @@ namespace AutoVLBS19.Tests
 		[Fact]
 		public void ServesEmbeddedTextsAndOutlivesDroppedClient()
 		{
+			// A port already held, as by a second instance, is no brand failure.
+			TcpListener held = new TcpListener(IPAddress.Loopback, 27119);
+			held.Start();
+			BrandFileTests.Call("StartLocalAutoServer", typeof(MainForm).Assembly);
+			held.Stop();
 			BrandFileTests.Call("StartLocalAutoServer", typeof(MainForm).Assembly);
 			AssertServes("/auto/vlbs19.txt", "AutoVLBS19.LocalAuto.vlbs19.txt");
 			AssertServes("/AUTO/vlbs19log.txt?x=1", "AutoVLBS19.LocalAuto.vlbs19log.txt");
